@@ -43,10 +43,10 @@ namespace ServiceUserHelper.Tests
             typeof(EdnaHandler).Assembly.EntryPoint.Invoke(null, new object[] { args });
         }
 
-        static void CallEdnaHandler(string name)
+        static void CallEdnaHandler(string name, params object[] args)
         {
             typeof(EdnaHandler).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, name == "StartEdnaLongRun" ? null : new object[] { null, EventArgs.Empty });
+                .Invoke(null, args);
         }
 
         void SetDisplay(string mode)
@@ -113,13 +113,13 @@ namespace ServiceUserHelper.Tests
             RegSetting.EdnaLastHeight = 1440;
             SetDisplay("1920 1080 1 0");
             SetCamera(@"NonPackaged\" + TestApp, 0);
-            CallEdnaHandler("SystemEvents_DisplaySettingsChanged");
+            CallEdnaHandler("SystemEvents_DisplaySettingsChanged", null, EventArgs.Empty);
             Assert.Equal("1440 1920 1 0", Display());
             Assert.Contains(CameraGot(3), console.ToString());
 
             RegSetting.EdnaLastHeight = 2560;
             SetDisplay("1920 1080 0 1");
-            CallEdnaHandler("SystemEvents_DisplaySettingsChanged");
+            CallEdnaHandler("SystemEvents_DisplaySettingsChanged", null, EventArgs.Empty);
             Assert.Equal("1920 1080 0 1", Display());
         }
 
