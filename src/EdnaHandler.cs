@@ -20,6 +20,9 @@ namespace HPSystemEventUtilityServiceUserHelper
         public const int EdnaMaxWidth = 1920;
         public const int EdnaMaxHeight = 2560;
 
+        // Held for the life of the process, so no garbage collection finalizes and frees it.
+        static System.Threading.Mutex longRunMutex;
+
         /// <summary>
         /// Runs once per session: later copies exit, so the display-change handler and camera watch
         /// are only registered by the first process.
@@ -27,9 +30,9 @@ namespace HPSystemEventUtilityServiceUserHelper
         internal static void StartEdnaLongRun()
         {
             // only one instance !
-            new System.Threading.Mutex(true, ArgEdnaLongRun, out bool createdNew);
-            // The mutex is never released or disposed, so its name stays claimed until this
-            // process ends; that is what keeps later launches out.
+            longRunMutex = new System.Threading.Mutex(true, ArgEdnaLongRun, out bool createdNew);
+            // The mutex is kept in a static field and never released or disposed, so its name
+            // stays claimed until this process ends; that is what keeps later launches out.
             if (!createdNew)
             {
                 LogHelper.WriteLog(LogHelper.LogType.INFO, $"Cancel EdnaLongRun, duplicated");
@@ -63,13 +66,14 @@ namespace HPSystemEventUtilityServiceUserHelper
             static byte[] extendedPropertyId;
 
             /// <summary>
-            /// Builds a fresh MediaCapture on every call and blocks until it is initialized;
+            /// Disposes the previous MediaCapture, builds a fresh one on every call and blocks
+            /// until it is initialized;
             /// running on the thread pool avoids waiting on the calling thread's synchronization
             /// context.
             /// </summary>
             private static void GetMediaCapture()
             {
-                mediaCapture = null;
+                mediaCapture?.Dispose();
                 mediaCapture = new MediaCapture();
                 Task.Run(async () =>
                 {
@@ -142,13 +146,14 @@ namespace HPSystemEventUtilityServiceUserHelper
                 public ulong Capability;
                 public byte[] ToBytes()
                 {
-                    // Marshals the struct into unmanaged memory to get its exact byte layout; the
-                    // allocated block is not freed here.
+                    // Marshals the struct into unmanaged memory to get its exact byte layout, then
+                    // frees the block.
                     int size = Marshal.SizeOf(this);
                     IntPtr ptr = Marshal.AllocHGlobal(size);
                     Marshal.StructureToPtr(this, ptr, true);
                     byte[] bytes = new byte[size];
                     Marshal.Copy(ptr, bytes, 0, size);
+                    Marshal.FreeHGlobal(ptr);
                     return bytes;
                 }
             };

@@ -93,8 +93,19 @@ namespace ServiceUserHelper.Tests
         {
             SetDisplay("2560 1920 1 1");
             SetCamera(TestApp, 0);
-            CallEdnaHandler("StartEdnaLongRun");
+            // Started on a thread of its own, so no stack of this one still holds the mutex.
+            var start = new Thread(() => CallEdnaHandler("StartEdnaLongRun"));
+            start.Start();
+            start.Join();
             Assert.Contains(CameraGot(3), console.ToString());
+
+            // The instance mutex outlives a collection, so a second start is still refused.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            using (new Mutex(false, "EdnaLongRun", out bool createdNew))
+            {
+                Assert.False(createdNew);
+            }
 
             // The watch reports the camera turning on again.
             SetCamera(TestApp, 1);
@@ -103,6 +114,8 @@ namespace ServiceUserHelper.Tests
             SetCamera(TestApp, 0);
             Thread.Sleep(2500);
             Assert.Contains(CameraGot(2), console.ToString());
+            // The first camera is disposed when the second is opened.
+            Assert.Contains("MediaCapture disposed", console.ToString());
         }
 
         [Fact]
