@@ -102,7 +102,7 @@ namespace ServiceUserHelper.Tests
             // The instance mutex outlives a collection, so a second start is still refused.
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            using (new Mutex(false, "EdnaLongRun", out bool createdNew))
+            using (new Mutex(false, EdnaHandler.ArgEdnaLongRun, out bool createdNew))
             {
                 Assert.False(createdNew);
             }
