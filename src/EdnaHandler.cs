@@ -60,7 +60,7 @@ namespace HPSystemEventUtilityServiceUserHelper
         static class IntelCameraControl
         {
             private const string PROPERTYSETID_CAMERA_ROTATITON_CONTROL = "{729B4ACC-22F9-4653-9E86-2F47E56E134A}";
-            static readonly string propertyIdStr = Guid.Parse("{729B4ACC-22F9-4653-9E86-2F47E56E134A}").ToString("B");
+            static readonly string propertyIdStr = Guid.Parse(PROPERTYSETID_CAMERA_ROTATITON_CONTROL).ToString("B");
             static Windows.Media.Capture.MediaCapture mediaCapture;
             static KSCAMERA_EXTENDPROP_HEADER ksH;
             static byte[] extendedPropertyId;
