@@ -62,8 +62,8 @@ namespace HPSystemEventUtilityServiceUserHelper
             private const string PROPERTYSETID_CAMERA_ROTATITON_CONTROL = "{729B4ACC-22F9-4653-9E86-2F47E56E134A}";
             static readonly string propertyIdStr = Guid.Parse(PROPERTYSETID_CAMERA_ROTATITON_CONTROL).ToString("B");
             static Windows.Media.Capture.MediaCapture mediaCapture;
-            static KSCAMERA_EXTENDPROP_HEADER ksH;
-            static byte[] extendedPropertyId;
+            static KSCAMERA_EXTENDPROP_HEADER rotationHeader;
+            static byte[] rotationPropertyValue;
 
             /// <summary>
             /// Disposes the previous MediaCapture, builds a fresh one on every call and blocks
@@ -92,7 +92,7 @@ namespace HPSystemEventUtilityServiceUserHelper
 
                 // PinID is UInt32.MaxValue and Size is the marshalled header size, 32 bytes with
                 // these fields (four uints and two ulongs).
-                ksH = new KSCAMERA_EXTENDPROP_HEADER()
+                rotationHeader = new KSCAMERA_EXTENDPROP_HEADER()
                 {
                     // KSCAMERA_EXTENDEDPROP_HEADER
                     Version = 1,
@@ -103,9 +103,9 @@ namespace HPSystemEventUtilityServiceUserHelper
                     Capability = 0
                 };
 
-                extendedPropertyId = ksH.ToBytes();
+                rotationPropertyValue = rotationHeader.ToBytes();
 
-                mediaCapture.VideoDeviceController.SetDeviceProperty(propertyIdStr, extendedPropertyId);
+                mediaCapture.VideoDeviceController.SetDeviceProperty(propertyIdStr, rotationPropertyValue);
             }
 
             /// <summary>
@@ -227,7 +227,7 @@ namespace HPSystemEventUtilityServiceUserHelper
 
             // Tries up to 300 times, 50 ms apart, roughly 15 seconds in all, until SetResolution2
             // returns 0.
-            for (int ii = 0; ii < 300; ii++)
+            for (int attempt = 0; attempt < 300; attempt++)
             {
                 // Any height other than EdnaMaxHeight is set with the display locked at
                 // orientation 0 and auto-rotation off; EdnaMaxHeight turns auto-rotation back on
@@ -276,12 +276,12 @@ namespace HPSystemEventUtilityServiceUserHelper
         static Utility.DisplayHelper.DM_DOTNET GetInternalDisplaySettings()
         {
             var displayDevice = GetFirstScreen();
-            Utility.DisplayHelper.DM_DOTNET fdm = new Utility.DisplayHelper.DM_DOTNET() { Size = (short)Marshal.SizeOf(typeof(Utility.DisplayHelper.DM_DOTNET)) };
-            Utility.DisplayHelper.EnumDisplaySettings(displayDevice.DeviceName, Utility.DisplayHelper.ENUM_CURRENT_SETTINGS, ref fdm);
-            return fdm;
+            Utility.DisplayHelper.DM_DOTNET devMode = new Utility.DisplayHelper.DM_DOTNET() { Size = (short)Marshal.SizeOf(typeof(Utility.DisplayHelper.DM_DOTNET)) };
+            Utility.DisplayHelper.EnumDisplaySettings(displayDevice.DeviceName, Utility.DisplayHelper.ENUM_CURRENT_SETTINGS, ref devMode);
+            return devMode;
         }
 
-        static Utility.DisplayHelper.DisplayOrientation GetInternalDisplayDisplayOrientation()
+        static Utility.DisplayHelper.DisplayOrientation GetInternalDisplayOrientation()
         {
             var settings = GetInternalDisplaySettings();
             return settings.DisplayOrientation;
@@ -323,7 +323,7 @@ namespace HPSystemEventUtilityServiceUserHelper
 
         private static void UpdateCameraRotationByDisplayRotation()
         {
-            UpdateCameraRotationByDisplayRotation(GetInternalDisplayDisplayOrientation());
+            UpdateCameraRotationByDisplayRotation(GetInternalDisplayOrientation());
         }
 
         /// <summary>
