@@ -35,7 +35,7 @@ namespace HPSystemEventUtilityServiceUserHelper
             // stays claimed until this process ends; that is what keeps later launches out.
             if (!createdNew)
             {
-                LogHelper.WriteLog(LogHelper.LogType.INFO, $"Cancel EdnaLongRun, duplicated");
+                LogHelper.WriteLog(LogHelper.LogType.INFO, "Cancel EdnaLongRun, duplicated");
                 Environment.Exit(0);
                 return;
             }
@@ -61,7 +61,7 @@ namespace HPSystemEventUtilityServiceUserHelper
         {
             private const string PROPERTYSETID_CAMERA_ROTATITON_CONTROL = "{729B4ACC-22F9-4653-9E86-2F47E56E134A}";
             static readonly string propertyIdStr = Guid.Parse(PROPERTYSETID_CAMERA_ROTATITON_CONTROL).ToString("B");
-            static Windows.Media.Capture.MediaCapture mediaCapture;
+            static MediaCapture mediaCapture;
             static KSCAMERA_EXTENDPROP_HEADER rotationHeader;
             static byte[] rotationPropertyValue;
 
@@ -167,10 +167,10 @@ namespace HPSystemEventUtilityServiceUserHelper
                 {
                     byte[] byteContainer = new byte[Marshal.SizeOf(typeof(KsProperty))];
 
-                    GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc(this, GCHandleType.Pinned);
+                    GCHandle handle = GCHandle.Alloc(this, GCHandleType.Pinned);
                     try
                     {
-                        System.Runtime.InteropServices.Marshal.Copy(handle.AddrOfPinnedObject(), byteContainer, 0,
+                        Marshal.Copy(handle.AddrOfPinnedObject(), byteContainer, 0,
                             byteContainer.Length);
                         return byteContainer;
                     }
@@ -283,8 +283,7 @@ namespace HPSystemEventUtilityServiceUserHelper
 
         static Utility.DisplayHelper.DisplayOrientation GetInternalDisplayOrientation()
         {
-            var settings = GetInternalDisplaySettings();
-            return settings.DisplayOrientation;
+            return GetInternalDisplaySettings().DisplayOrientation;
         }
 
         private static void CameraEvent_IsCameraStateChanged(object sender, bool isCameraOn)
