@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ServiceUserHelper.Tests
 {
-    public class JobTests : IDisposable
+    public class ServiceUserHelperTests : IDisposable
     {
         const string SettingsKey = @"Software\IXVEVO\IXVEVO System Event Utility\Service User Helper";
         const string WebcamKey = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam";
@@ -21,7 +21,7 @@ namespace ServiceUserHelper.Tests
         readonly StringWriter console = new StringWriter();
         readonly TextWriter realConsole = Console.Out;
 
-        public JobTests()
+        public ServiceUserHelperTests()
         {
             Environment.SetEnvironmentVariable("USER32_DISPLAY", display);
             Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
