@@ -67,9 +67,8 @@ namespace HPSystemEventUtilityServiceUserHelper
 
             /// <summary>
             /// Disposes the previous MediaCapture, builds a fresh one on every call and blocks
-            /// until it is initialized;
-            /// running on the thread pool avoids waiting on the calling thread's synchronization
-            /// context.
+            /// until it is initialized; running on the thread pool avoids waiting on the calling
+            /// thread's synchronization context.
             /// </summary>
             private static void GetMediaCapture()
             {
